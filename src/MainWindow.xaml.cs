@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using IOPath = System.IO.Path;
 using WinForms = System.Windows.Forms;
@@ -165,7 +166,7 @@ namespace BravaNex
             return b + "/" + r;
         }
 
-        private static string GetSettingsPath(string installPath)
+        internal static string GetSettingsPath(string installPath)
         {
             string path = Path.Combine(installPath, "ClassicUO", "settings.json");
             return File.Exists(path) ? path : Path.Combine(installPath, "settings.json");
@@ -1100,6 +1101,15 @@ namespace BravaNex
                 {
                     GalleryUrls.Clear();
                     foreach (var u in urls) GalleryUrls.Add(u);
+                    if (GalleryUrls.Count == 0) return;
+
+                    // pozadí: první obrázek, pak každých pár sekund další, po posledním znovu od začátku
+                    int shown = 0;
+                    image.Source = new BitmapImage(new Uri(GalleryUrls[0]));
+                    var slideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+                    slideTimer.Tick += (_, __) =>
+                        image.Source = new BitmapImage(new Uri(GalleryUrls[shown = (shown + 1) % GalleryUrls.Count]));
+                    slideTimer.Start();
                 });
             }
             catch (Exception)
