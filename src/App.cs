@@ -17,14 +17,6 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        bool createdNew;
-        _singleInstance = new Mutex(true, "BravaNex_SingleInstance", out createdNew);
-        if (!createdNew)
-        {
-            Shutdown();
-            return;
-        }
-
         if (e.Args != null && e.Args.Any(a => a.StartsWith("--replace", StringComparison.OrdinalIgnoreCase)))
         {
             try
@@ -58,8 +50,9 @@ public partial class App : Application
                 File.Copy(currentExe, dst, overwrite: true);
                 Process.Start(new ProcessStartInfo { FileName = dst, WorkingDirectory = Path.GetDirectoryName(dst) });
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -67,6 +60,14 @@ public partial class App : Application
                 // window.
                 Shutdown();
             }
+            return;
+        }
+
+        bool createdNew;
+        _singleInstance = new Mutex(true, "BravaNex_SingleInstance", out createdNew);
+        if (!createdNew)
+        {
+            Shutdown();
             return;
         }
 

@@ -33,7 +33,7 @@ namespace BravaNex
 
         // paths / constants
         private const string ClientExeRel = @"ClassicUO\GalnevoUO.exe";
-        private const string ConfigFile = "installpath.txt";
+        private static readonly string ConfigFile = IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BravaNex", "installpath.txt");
         private static readonly string[] StrictExt = new[] { ".exe", ".dll", ".uop", ".mul", ".idx", ".def", ".dat" };
         private const string BaseUrl = "https://updates.example";
         private const string UpdateFolder = "UOclient";
@@ -191,7 +191,10 @@ namespace BravaNex
                 jo["ultimaonlinedirectory"] = installPath;
                 File.WriteAllText(path, jo.ToString(Newtonsoft.Json.Formatting.Indented));
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException("Nastavení klienta se nepodařilo zapsat: " + ex.Message, ex);
+            }
         }
 
         private void SetAssistantInSettings(string installPath, string assistantName)
@@ -445,6 +448,7 @@ namespace BravaNex
             }
 
             _installPath = dlg.SelectedPath;
+            Directory.CreateDirectory(IOPath.GetDirectoryName(ConfigFile)!);
             File.WriteAllText(ConfigFile, _installPath);
 
             BrowseButton.IsEnabled = false;
@@ -530,8 +534,7 @@ namespace BravaNex
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
 
             string tmp = destination + ".partial";
-            long existing = File.Exists(tmp) ? new FileInfo(tmp).Length :
-                            File.Exists(destination) ? new FileInfo(destination).Length : 0;
+            long existing = File.Exists(tmp) ? new FileInfo(tmp).Length : 0;
 
             // když už cílový soubor je validní, tak si ho ponechej (žádný re-download)
             if (File.Exists(destination) && new FileInfo(destination).Length == mf.Size && HashMatches(destination, mf.Hash))
