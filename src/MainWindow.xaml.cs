@@ -1108,10 +1108,10 @@ namespace BravaNex
 
                     // pozadí: první obrázek, pak každých pár sekund další, po posledním znovu od začátku
                     int shown = 0;
-                    image.Source = new BitmapImage(new Uri(GalleryUrls[0]));
+                    BackgroundImage.Source = new BitmapImage(new Uri(GalleryUrls[0]));
                     var slideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
                     slideTimer.Tick += (_, __) =>
-                        image.Source = new BitmapImage(new Uri(GalleryUrls[shown = (shown + 1) % GalleryUrls.Count]));
+                        BackgroundImage.Source = new BitmapImage(new Uri(GalleryUrls[shown = (shown + 1) % GalleryUrls.Count]));
                     slideTimer.Start();
                 });
             }
