@@ -336,7 +336,7 @@ namespace BravaNex
 
             assistant = NormalizeAssistantName(assistant);
 
-            string exePath = Path.Combine(_installPath, "ClassicUO", "GalnevoUO.exe");
+            string exePath = Path.Combine(_installPath, ClientExeRel);
             if (!File.Exists(exePath))
             {
                 StatusText.Text = "❌ GalnevoUO.exe nebyl nalezen. Nejprve dokonči aktualizaci.";
@@ -651,7 +651,7 @@ namespace BravaNex
 
         private async Task<string> FetchRemoteManifestJsonAsync()
         {
-            var httpsUrl = new Uri(BaseUrl + "/UOclient/manifest.json");                 // https
+            var httpsUrl = new Uri(BaseUrl + "/" + RemoteManifestPath);                 // https
 
             StatusText.Text = "Stahuji manifest (HTTPS)…";
             return await GetStringWithTimeoutAsync(httpsUrl, TimeSpan.FromSeconds(12), retries: 3, "manifest (HTTPS)");
