@@ -199,7 +199,7 @@ namespace BravaNex
 
         private void SetAssistantInSettings(string installPath, string assistantName)
         {
-            string dll = assistantName switch
+            string pluginPath = assistantName switch
             {
                 "Razor"            => @"Razor\Razor.exe",
                 "Razor Enhanced"   => @"RazorEnhanced\RazorEnhanced.exe",
@@ -218,7 +218,7 @@ namespace BravaNex
                     : new JObject();
 
                 jo["ultimaonlinedirectory"] = installPath;
-                jo["plugins"] = new JArray(dll);
+                jo["plugins"] = new JArray(pluginPath);
 
                 File.WriteAllText(path, jo.ToString(Newtonsoft.Json.Formatting.Indented));
                 StatusText.Text = $"✅ Zvolený asistent: {assistantName}";
