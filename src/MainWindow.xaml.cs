@@ -28,7 +28,7 @@ namespace BravaNex
 {
     public partial class MainWindow : Window, IDisposable
     {
-        // Poznámka: režim "rychlý" je u tebe zapnutý natvrdo.
+        // Poznámka: režim "rychlý" je zapnutý natvrdo.
         private const bool FastMode = true;
 
         // paths / constants
@@ -569,7 +569,7 @@ namespace BravaNex
                             await dst.WriteAsync(buffer.AsMemory(0, n), _cts.Token);
                             prog?.Report(n);
                         }
-                    } // dispose resp2; ve všech cestách už píšeš do `tmp`
+                    } // dispose resp2; ve všech cestách se píše do `tmp`
 
                     if (!HashMatches(tmp, mf.Hash))
                         throw new InvalidOperationException("Checksum mismatch: " + destination);
@@ -585,19 +585,19 @@ namespace BravaNex
                     return;
                 }
 
-                // --- původní logika, když byl resume pokus OK ---
+                // --- resume pokus OK → dopsat do .partial ---
                 resp1.EnsureSuccessStatusCode();
                 var buf = new byte[128 * 1024];
-                await using (var src0 = await resp1.Content.ReadAsStreamAsync(_cts.Token))
-                await using (var dst0 = new FileStream(
+                await using (var src = await resp1.Content.ReadAsStreamAsync(_cts.Token))
+                await using (var dst = new FileStream(
                     tmp, existing > 0 ? FileMode.Append : FileMode.Create,
                     FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
                 {
-                    int n2;
-                    while ((n2 = await src0.ReadAsync(buf.AsMemory(0, buf.Length), _cts.Token)) > 0)
+                    int n;
+                    while ((n = await src.ReadAsync(buf.AsMemory(0, buf.Length), _cts.Token)) > 0)
                     {
-                        await dst0.WriteAsync(buf.AsMemory(0, n2), _cts.Token);
-                        prog?.Report(n2);
+                        await dst.WriteAsync(buf.AsMemory(0, n), _cts.Token);
+                        prog?.Report(n);
                     }
                 }
             }
@@ -828,7 +828,7 @@ namespace BravaNex
                 }
             }
 
-            // --- validace sizê i hashe POUZE do stagingu ---
+            // --- validace velikosti i hashe POUZE do stagingu ---
             var sz = new FileInfo(tmp).Length;
             var sh = ComputeSha256Hex(tmp);
             if (sz != mf.Size || !string.Equals(sh, (mf.Hash ?? "").ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
